@@ -1,0 +1,88 @@
+using log4net;
+using UpdaterServiceUtility.ProcessLaunch;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Principal;
+
+namespace UpdaterService.Helpers
+{
+	public interface IProcessUtility
+	{
+		void KillProcesses(int sessionId, string processPath);
+		bool IsLoggedInUserAdmin(nint loggedInUserToken);
+		nint GetLoggedOnUserToken(int sessionId);
+	}
+
+	public class ProcessUtility : IProcessUtility
+	{
+		private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+		public void KillProcesses(int sessionId, string processPath)
+		{
+			try
+			{
+				string procName = Path.GetFileNameWithoutExtension(processPath);
+				// Matching is by file name only, so any process with that name in the session is
+				// killed, whatever its path.
+				foreach (Process process in Process.GetProcessesByName(procName).Where(p => p.SessionId == sessionId))
+				{
+					process.Kill();
+					Log.Info($"Process killed: {procName}.");
+				}
+			}
+			catch (Exception e)
+			{
+				Log.Error($"Error occurred while killing {processPath} in session id {sessionId}: {e}.");
+			}
+		}
+
+		public bool IsLoggedInUserAdmin(nint loggedInUserToken)
+		{
+			bool isImpersonated = false;
+			bool isAdmin = false;
+			try
+			{
+				isImpersonated = AppLaunchApis.ImpersonateLoggedOnUser(loggedInUserToken);
+				// WindowsIdentity.GetCurrent returns the impersonated user here; if impersonation
+				// failed, the check runs against the service's own account instead.
+				isAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+				Log.Info($"Is logged in user admin: {isAdmin}.");
+			}
+			catch (Exception e)
+			{
+				Log.Error($"Error occurred while checking if logged on user is admin: {e}.");
+			}
+			finally
+			{
+				// RevertToSelf runs only when impersonation began, so a failed impersonation does
+				// not drop the service thread's own identity; after a successful one, reverting is
+				// required before the thread does anything else.
+				if (isImpersonated)
+				{
+					AppLaunchApis.RevertToSelf();
+				}
+			}
+			return isAdmin;
+		}
+
+		public nint GetLoggedOnUserToken(int sessionId)
+		{
+			nint token = IntPtr.Zero;
+			try
+			{
+				// The result of this call is not checked; on failure the token stays zero, and
+				// that zero is returned.
+				AppLaunchApis.WTSQueryUserToken((uint)sessionId, ref token);
+			}
+			catch (Exception e)
+			{
+				Log.Error($"Error occurred while getting logged in user token: {e}.");
+			}
+			Log.Info($"Logged in user token: {token}.");
+			return token;
+		}
+	}
+}
