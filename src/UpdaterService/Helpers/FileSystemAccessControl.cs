@@ -38,7 +38,7 @@ namespace UpdaterService.Helpers
                     return false;
                 }
 
-                FileSecurity updateFileSecutiry = File.GetAccessControl(filePath);
+                FileSecurity updateFileSecutiry = new FileInfo(filePath).GetAccessControl();
                 // Drops inherited entries so the parent folder's rules no longer apply. Without
                 // this, the rules below only add to what the folder grants.
                 updateFileSecutiry.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
@@ -73,7 +73,7 @@ namespace UpdaterService.Helpers
 
                 // Nothing changes on disk until this write. Errors such as lacking rights to
                 // change the ACL throw here and end in the catch.
-                File.SetAccessControl(filePath, updateFileSecutiry);
+                new FileInfo(filePath).SetAccessControl(updateFileSecutiry);
                 Log.Info("File access permission set on: " + filePath);
                 return true;
 

@@ -1,10 +1,12 @@
 using log4net;
 using UpdaterServiceUtility.ProcessLaunch;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 
 namespace UpdaterService.Helpers
@@ -14,6 +16,10 @@ namespace UpdaterService.Helpers
 		void KillProcesses(int sessionId, string processPath);
 		bool IsLoggedInUserAdmin(nint loggedInUserToken);
 		nint GetLoggedOnUserToken(int sessionId);
+		void KillProcesses(int sessionId);
+		string GetUserSID(int sessionId);
+		bool IsFileExist(string path);
+		int GetSessionIdFromUsername(string username);
 	}
 
 	public class ProcessUtility : IProcessUtility
@@ -83,6 +89,51 @@ namespace UpdaterService.Helpers
 			}
 			Log.Info($"Logged in user token: {token}.");
 			return token;
+		}
+
+		public void KillProcesses(int sessionId)
+		{
+			KillProcesses(sessionId, "explorer.exe");
+			KillProcesses(sessionId, "SelfService.exe");
+		}
+
+		public string GetUserSID(int sessionId)
+		{
+			using var identity = new WindowsIdentity(GetLoggedOnUserToken(sessionId));
+			return identity.User?.Value;
+		}
+
+		public bool IsFileExist(string path)
+		{
+			return File.Exists(path);
+		}
+
+		public int GetSessionIdFromUsername(string username)
+		{
+			var sessionIds = new List<int> { (int)AppLaunchApis.WTSGetActiveConsoleSessionId() };
+			if (AppLaunchApis.WTSEnumerateSessions(IntPtr.Zero, 0, 1, out nint sessionInfo, out int count))
+			{
+				int size = Marshal.SizeOf<AppLaunchApis.WTS_SESSION_INFO>();
+				for (int i = 0; i < count; i++)
+				{
+					sessionIds.Add(Marshal.PtrToStructure<AppLaunchApis.WTS_SESSION_INFO>(sessionInfo + i * size).SessionId);
+				}
+				AppLaunchApis.WTSFreeMemory(sessionInfo);
+			}
+
+			foreach (int sessionId in sessionIds)
+			{
+				if (AppLaunchApis.WTSQuerySessionInformation(IntPtr.Zero, sessionId, AppLaunchApis.WTSUserName, out nint buffer, out _))
+				{
+					string sessionUser = Marshal.PtrToStringUni(buffer);
+					AppLaunchApis.WTSFreeMemory(buffer);
+					if (string.Equals(sessionUser, username, StringComparison.OrdinalIgnoreCase))
+					{
+						return sessionId;
+					}
+				}
+			}
+			return -1;
 		}
 	}
 }

@@ -1,0 +1,7 @@
+namespace UpdaterService.NamedPipe
+{
+    public interface IClientInfo
+    {
+        int? GetLoggedInUserSessionId();
+    }
+}

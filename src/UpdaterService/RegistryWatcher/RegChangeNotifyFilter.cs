@@ -1,0 +1,13 @@
+using System;
+
+namespace UpdaterService.RegistryWatcher
+{
+    [Flags]
+    public enum RegChangeNotifyFilter
+    {
+        Key = 1,
+        Attribute = 2,
+        Value = 4,
+        Security = 8
+    }
+}
