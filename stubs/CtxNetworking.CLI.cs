@@ -41,14 +41,6 @@ namespace CtxNetworking.CLI
     public enum HttpStatusCLI
     {
         OK = 200,
-        Created = 201,
-        NoContent = 204,
-        BadRequest = 400,
-        Unauthorized = 401,
-        Forbidden = 403,
-        NotFound = 404,
-        InternalServerError = 500,
-        BadGateway = 502,
-        ServiceUnavailable = 503
+        Created = 201
     }
 }

@@ -70,21 +70,14 @@ namespace SelfService
                     httpRequest.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
                 }
             }
-            try
+            using var response = await Client.SendAsync(httpRequest, token);
+            return new Message
             {
-                using var response = await Client.SendAsync(httpRequest, token);
-                return new Message
-                {
-                    StatusCode = (int)response.StatusCode,
-                    Headers = response.Headers.Concat(response.Content.Headers)
-                        .ToDictionary(h => h.Key, h => string.Join(", ", h.Value)),
-                    Body = await response.Content.ReadAsByteArrayAsync(token)
-                };
-            }
-            catch (HttpRequestException e)
-            {
-                return new Message { StatusCode = 502, Body = Encoding.UTF8.GetBytes(e.Message) };
-            }
+                StatusCode = (int)response.StatusCode,
+                Headers = response.Headers.Concat(response.Content.Headers)
+                    .ToDictionary(h => h.Key, h => string.Join(", ", h.Value)),
+                Body = await response.Content.ReadAsByteArrayAsync(token)
+            };
         }
     }
 }

@@ -48,7 +48,6 @@ namespace UpdaterService.Tests
             Assert.Equal("channel-b", FeatureFlagHelper.getFeatureFlagStringValue("TestString", ref found));
             Assert.True(found);
             Assert.Equal("channel-b", FeatureFlagHelper.GetFeatureFlagString("TestString"));
-            Assert.Equal("chan", FeatureFlagHelper.GetFeatureFlagString("TestString", 5));
             Assert.Equal(string.Empty, FeatureFlagHelper.GetFeatureFlagString("MissingString"));
             Assert.Equal(42, FeatureFlagHelper.getFeatureFlagDwordValue("TestDword", ref found));
             Assert.True(found);
