@@ -28,7 +28,7 @@ namespace SelfService
             public int StatusCode { get; set; }
         }
 
-        public static string PipeName(int sessionId) => @"\\.\pipe\CtxSharefilepipe" + sessionId.ToString("X8");
+        public static string PipeName(int sessionId) => "CtxSharefilepipe" + sessionId.ToString("X8");
 
         public static async Task RunAsync(int sessionId, CancellationToken token)
         {

@@ -64,10 +64,10 @@ namespace UpdaterService.Tests
             await Task.Run(() => Perform(new CtxUrlRequestCLI(url, "POST", new Dictionary<string, string> { ["X-Request"] = "abc" }, Encoding.UTF8.GetBytes("payload"))));
             cts.Cancel();
             await peer;
+            Assert.Null(error);
             await responder;
             listener.Stop();
 
-            Assert.Null(error);
             Assert.Equal(HttpStatusCLI.Created, response.StatusCode);
             Assert.Equal(new List<string> { "abc" }, response.Headers["X-Echo"]);
             Assert.Equal("POST payload", response.Body);

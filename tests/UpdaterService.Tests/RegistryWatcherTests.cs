@@ -67,6 +67,19 @@ namespace UpdaterService.Tests
         }
 
         [Fact]
+        public void RaisesChangedOnceDeletedKeyIsCreatedAgain()
+        {
+            SetValue(Path + @"\Later", 0);
+            using var watcher = Watch(Path + @"\Later");
+
+            Registry.CurrentUser.DeleteSubKeyTree(Path + @"\Later");
+            Thread.Sleep(500);
+            SetValue(Path + @"\Later", 1);
+
+            Assert.True(ChangedTo(1));
+        }
+
+        [Fact]
         public void RaisesNothingAfterDispose()
         {
             SetValue(Path, 0);

@@ -21,9 +21,9 @@ namespace Obrotro.FeatureFlagsWrapper
         public const string Receiver = "Receiver";
         public const string FeatureFlagHelperDLL = "FeatureFlagHelper.dll";
         public const string FeatureFlagHelperPath = @"Software\Obrotro\Receiver\Modules\FeatureFlagHelper.dll";
-        [DllImport("kernel32", SetLastError = true)]
+        [DllImport("kernel32", EntryPoint = "LoadLibraryW", SetLastError = true)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
-        private static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpFileName);
+        private static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPWStr)] string lpFileName);
 
         [DllImport("kernel32", CharSet = CharSet.Ansi, ExactSpelling = true, SetLastError = true)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]

@@ -20,6 +20,7 @@ namespace UpdaterService.DesktopLock
 
         private const uint WBEM_S_NO_ERROR = 0;
         private const uint WBEM_E_FAILED = 0x80041001;
+        private const uint WBEM_E_ALREADY_EXISTS = 0x80041019;
 
         #endregion
 
@@ -68,31 +69,37 @@ namespace UpdaterService.DesktopLock
             var scope = new ManagementScope(WmiNamespace);
             scope.Connect();
             return new ManagementClass(scope.Path.Path, WmiClass, null);
-        });
+        }, System.Threading.LazyThreadSafetyMode.PublicationOnly);
         
         public uint SetCustomShell(string sid, string shell, int[] customReturnCodes, int[] customReturnCodesAction, int defaultAction)
         {
             uint hr = WBEM_S_NO_ERROR;
+            var input = new Dictionary<string, object>
+            {
+                { "Sid", sid },
+                { "Shell", shell },
+                { "CustomReturnCodes", customReturnCodes },
+                { "CustomReturnCodesAction", customReturnCodesAction },
+                { "DefaultAction", defaultAction }
+            };
 
             try
             {
-                var input = new Dictionary<string, object>
-                {
-                    { "Sid", sid },
-                    { "Shell", shell },
-                    { "CustomReturnCodes", customReturnCodes },
-                    { "CustomReturnCodesAction", customReturnCodesAction },
-                    { "DefaultAction", defaultAction }
-                };
-
                 hr = InvokeWmiMethod(MethodSetCustomShell, input, out _);
             }
             catch (ManagementException ex)
             {
                 if(ex.ErrorCode == ManagementStatus.AlreadyExists)
                 {
+                    // The user's shell is already this one: nothing changed. Another custom shell is
+                    // replaced, so success again means the shell was changed.
                     Log.Info("Got object already exist for SetCustomShell");
-                    return WBEM_S_NO_ERROR;
+                    GetCustomShell(sid, out string currentShell, out _, out _, out _);
+                    if (string.Equals(currentShell, shell, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return WBEM_E_ALREADY_EXISTS;
+                    }
+                    return RemoveCustomShell(sid) == WBEM_S_NO_ERROR ? InvokeWmiMethod(MethodSetCustomShell, input, out _) : WBEM_E_FAILED;
                 }
                 Log.Error($"Error invoking WMI method {nameof(SetCustomShell)}: error code = {ex.ErrorCode} message = {ex.Message}");
                 hr = WBEM_E_FAILED;

@@ -354,14 +354,15 @@ namespace UpdaterService.Gacs
                 }
 
                 ProxyEndpoint endpoint = ParseHostPort(hostPort);
-                if (endpoint == null) continue;
+                if (endpoint == null || (scheme != null && scheme != "http" && scheme != "https")) continue;
 
                 if (firstSupported == null)
                 {
                     firstSupported = endpoint;
                 }
                 // For "http=a:80;https=b:443", this returns b:443. For "a:80;http=c:81", it
-                // returns a:80, the first valid entry. Entries that fail to parse are ignored.
+                // returns a:80, the first valid entry. Entries that fail to parse, and entries of
+                // other schemes such as socks or ftp, are ignored.
                 if (scheme == "https" && httpsSupported == null)
                 {
                     httpsSupported = endpoint;

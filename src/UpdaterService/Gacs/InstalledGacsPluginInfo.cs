@@ -169,6 +169,7 @@ namespace UpdaterService.Gacs
 
                 if (string.IsNullOrWhiteSpace(productVersion))
                 {
+                    keySub?.Close();
                     if ((keySub = Registry.CurrentUser.OpenSubKey(installDetectRuleInfo[1])) != null)
                     {
                         productVersion = (string)keySub.GetValue(installDetectRuleInfo[3]);

@@ -13,7 +13,7 @@ namespace UpdaterService.gacs
     internal class SSPAuthenticatedIPCHttpClient : IAuthenticatedIPCHttpClient
     {
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        private readonly String PipeNamePrefix = @"\\.\pipe\CtxSharefilepipe";
+        private readonly String PipeNamePrefix = "CtxSharefilepipe";
         /// <summary>
         /// The timeout bounds only the connect; the later ReadLine has no timeout and waits for as
         /// long as the other process keeps the pipe open.

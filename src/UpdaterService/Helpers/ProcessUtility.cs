@@ -35,8 +35,15 @@ namespace UpdaterService.Helpers
 				// killed, whatever its path.
 				foreach (Process process in Process.GetProcessesByName(procName).Where(p => p.SessionId == sessionId))
 				{
-					process.Kill();
-					Log.Info($"Process killed: {procName}.");
+					try
+					{
+						process.Kill();
+						Log.Info($"Process killed: {procName}.");
+					}
+					catch (Exception e)
+					{
+						Log.Error($"Error occurred while killing {procName} ({process.Id}) in session id {sessionId}: {e}.");
+					}
 				}
 			}
 			catch (Exception e)

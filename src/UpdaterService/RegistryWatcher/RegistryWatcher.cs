@@ -158,8 +158,16 @@ namespace UpdaterService.RegistryWatcher
             }
 
             // This runs in the constructor, so _currentPath and _hive are already set when Start
-            // logs them. If a hive name is unsupported, the constructor throws.
-            InitializeMonitoringPath();
+            // logs them. If a hive name is unsupported, the constructor closes the user token and throws.
+            try
+            {
+                InitializeMonitoringPath();
+            }
+            catch
+            {
+                if (_userToken != IntPtr.Zero) CloseHandle(_userToken);
+                throw;
+            }
         }
 
         #endregion
@@ -422,8 +430,8 @@ namespace UpdaterService.RegistryWatcher
                 }
             }
 
-            // Ultimate fallback
-            return hive + "\\SOFTWARE";
+            // Ultimate fallback: the hive's SOFTWARE key, or the hive itself where it has none
+            return PathExists(hive + "\\SOFTWARE", alreadyImpersonated) ? hive + "\\SOFTWARE" : hive;
         }
 
         /// <summary>
@@ -525,12 +533,14 @@ namespace UpdaterService.RegistryWatcher
 
                     if (hr != 0)
                     {
-                        // After the watched key is deleted, the loop ends without switching to a
-                        // parent. Watching resumes only when Start is called again.
+                        // After the watched key is deleted, watching falls back to the closest
+                        // existing parent and waits there for the target to come back.
                         if (hr == ERROR_KEY_DELETED)
                         {
                             Log.Warn($"RegistryWatcher: Key deleted: {_currentPath}");
-                            break;
+                            _targetExists = false;
+                            SwitchToPath(FindClosestParent(_targetPath, impersonated), impersonated, ref regKey, ref hkcu);
+                            continue;
                         }
                         throw new Win32Exception(hr);
                     }
