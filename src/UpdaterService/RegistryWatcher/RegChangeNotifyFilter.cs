@@ -6,8 +6,6 @@ namespace UpdaterService.RegistryWatcher
     public enum RegChangeNotifyFilter
     {
         Key = 1,
-        Attribute = 2,
-        Value = 4,
-        Security = 8
+        Value = 4
     }
 }
