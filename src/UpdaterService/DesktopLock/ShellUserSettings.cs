@@ -228,12 +228,12 @@ namespace UpdaterService.DesktopLock
             }
             catch (ManagementException ex)
             {
-                Log.Info($"Rethrowing Management exception to caller '{methodName}': {ex.ToString()}");
+                Log.Info($"Rethrowing Management exception to caller '{methodName}': {ex}");
                 throw;
             }
             catch (Exception ex)
             {
-                Log.Error($"Error invoking WMI method '{methodName}': {ex.ToString()}");
+                Log.Error($"Error invoking WMI method '{methodName}': {ex}");
                 return WBEM_E_FAILED;
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using CtxGacs.CLI;
 using log4net;
 using LibGacsClientService.Net;
 using UpdaterServiceUtility.ProcessLaunch;
@@ -294,11 +295,11 @@ namespace UpdaterService.Gacs
         {
             // The probe URL follows the configured GACS environment, so PAC rules are evaluated
             // against the endpoint that will actually be contacted.
-            CtxGacs.CLI.GacsEnvironmentCLI env = GacsConfigurationHelper.ResolveGacsEnvironment(null);
-            bool isUSGov = env == CtxGacs.CLI.GacsEnvironmentCLI.ProductionUSGov ||
-                           env == CtxGacs.CLI.GacsEnvironmentCLI.StagingUSGov;
-            bool isStaging = env == CtxGacs.CLI.GacsEnvironmentCLI.Staging ||
-                             env == CtxGacs.CLI.GacsEnvironmentCLI.StagingUSGov;
+            GacsEnvironmentCLI env = GacsConfigurationHelper.ResolveGacsEnvironment(null);
+            bool isUSGov = env == GacsEnvironmentCLI.ProductionUSGov ||
+                           env == GacsEnvironmentCLI.StagingUSGov;
+            bool isStaging = env == GacsEnvironmentCLI.Staging ||
+                             env == GacsEnvironmentCLI.StagingUSGov;
             string url = SelectDiscoveryUrl(isStaging, isUSGov);
             Log.Info($"GacsProxyResolver: GACS environment {env}; resolving proxy against '{url}'.");
             return url;

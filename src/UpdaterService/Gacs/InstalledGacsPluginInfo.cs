@@ -28,7 +28,7 @@ namespace UpdaterService.Gacs
                 List<AutoUpdatePluginSettings> autoUpdatePluginSettingsList = FetchGacsPlugins();
                 if (autoUpdatePluginSettingsList == null)
                 {
-                    Log.Info($"GACS plugin settings not found.");
+                    Log.Info("GACS plugin settings not found.");
                     return installedGacsPluginList;
                 }
 

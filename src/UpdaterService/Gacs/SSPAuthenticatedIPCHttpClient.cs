@@ -12,7 +12,7 @@ namespace UpdaterService.gacs
 {
     internal class SSPAuthenticatedIPCHttpClient : IAuthenticatedIPCHttpClient
     {
-        private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly String PipeNamePrefix = "CtxSharefilepipe";
         /// <summary>
         /// The timeout bounds only the connect; the later ReadLine has no timeout and waits for as

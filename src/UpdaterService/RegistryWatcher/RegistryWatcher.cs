@@ -399,11 +399,11 @@ namespace UpdaterService.RegistryWatcher
 
         private static RegistryKey? GetBaseKey(string hive) => hive switch
         {
-            "HKCR" or "HKEY_CLASSES_ROOT" => Microsoft.Win32.Registry.ClassesRoot,
-            "HKCU" or "HKEY_CURRENT_USER" => Microsoft.Win32.Registry.CurrentUser,
-            "HKLM" or "HKEY_LOCAL_MACHINE" => Microsoft.Win32.Registry.LocalMachine,
-            "HKU" or "HKEY_USERS" => Microsoft.Win32.Registry.Users,
-            "HKCC" or "HKEY_CURRENT_CONFIG" => Microsoft.Win32.Registry.CurrentConfig,
+            "HKCR" or "HKEY_CLASSES_ROOT" => Registry.ClassesRoot,
+            "HKCU" or "HKEY_CURRENT_USER" => Registry.CurrentUser,
+            "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
+            "HKU" or "HKEY_USERS" => Registry.Users,
+            "HKCC" or "HKEY_CURRENT_CONFIG" => Registry.CurrentConfig,
             _ => null
         };
 
