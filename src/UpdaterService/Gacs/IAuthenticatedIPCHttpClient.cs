@@ -4,6 +4,6 @@ namespace UpdaterService.gacs
 {
     internal interface IAuthenticatedIPCHttpClient
     {
-        string AsyncPerformAuthenticatedURLRequest(ICtxUrlRequestCLI request, int sessionId, string storeUrl, bool allowCredUi);
+        string PerformAuthenticatedURLRequest(ICtxUrlRequestCLI request, int sessionId, string storeUrl, bool allowCredUi);
     }
 }

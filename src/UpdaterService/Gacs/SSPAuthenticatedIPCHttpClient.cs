@@ -20,7 +20,7 @@ namespace UpdaterService.gacs
         /// </summary>
         private readonly int _timeoutMilliseconds = 5000;
         public const string UPDATER_SVC_TO_SSP = "UPDATER_SVC_TO_SSP";
-        public string AsyncPerformAuthenticatedURLRequest(ICtxUrlRequestCLI request, int sessionId, string storeUrl, bool allowCredUi)
+        public string PerformAuthenticatedURLRequest(ICtxUrlRequestCLI request, int sessionId, string storeUrl, bool allowCredUi)
         {
             string response = string.Empty;
             Log.InfoFormat("PerformAuthenticatedURLRequest called with URL {0}, session id {1}, store '{2}', allowCredUi {3}", request.Url, sessionId, storeUrl ?? "<none>", allowCredUi);
