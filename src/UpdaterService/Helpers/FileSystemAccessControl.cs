@@ -38,10 +38,10 @@ namespace UpdaterService.Helpers
                     return false;
                 }
 
-                FileSecurity updateFileSecutiry = new FileInfo(filePath).GetAccessControl();
+                FileSecurity updateFileSecurity = new FileInfo(filePath).GetAccessControl();
                 // Drops inherited entries so the parent folder's rules no longer apply. Without
                 // this, the rules below only add to what the folder grants.
-                updateFileSecutiry.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+                updateFileSecurity.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
                 SecurityIdentifier everyOne = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 SecurityIdentifier builtinAdminGrp = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 SecurityIdentifier localSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
@@ -66,14 +66,14 @@ namespace UpdaterService.Helpers
 
                 // SetAccessRule replaces any existing allow rule for the same identity instead of
                 // adding one. Explicit entries for other identities stay.
-                updateFileSecutiry.SetAccessRule(accessRuleEveryone);
-                updateFileSecutiry.SetAccessRule(accessRuleBuiltinAdminGrp);
-                updateFileSecutiry.SetAccessRule(accessRuleLocalSystem);
-                updateFileSecutiry.SetAccessRule(ruleCreatorOwner);
+                updateFileSecurity.SetAccessRule(accessRuleEveryone);
+                updateFileSecurity.SetAccessRule(accessRuleBuiltinAdminGrp);
+                updateFileSecurity.SetAccessRule(accessRuleLocalSystem);
+                updateFileSecurity.SetAccessRule(ruleCreatorOwner);
 
                 // Nothing changes on disk until this write. Errors such as lacking rights to
                 // change the ACL throw here and end in the catch.
-                new FileInfo(filePath).SetAccessControl(updateFileSecutiry);
+                new FileInfo(filePath).SetAccessControl(updateFileSecurity);
                 Log.Info("File access permission set on: " + filePath);
                 return true;
 
