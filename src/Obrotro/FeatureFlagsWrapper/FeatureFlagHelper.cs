@@ -195,7 +195,7 @@ namespace Obrotro.FeatureFlagsWrapper
         /// missing from HKLM. A missing key, a missing value or an exception all produce an empty
         /// string, which tells the caller to skip the load.
         /// </summary>
-        private static string GetModulePath(string modulePath)
+        private static string GetModulePath(string valueName)
         {
             string val = string.Empty;
             string path = string.Empty;
@@ -210,7 +210,7 @@ namespace Obrotro.FeatureFlagsWrapper
                 // GetValue gets the empty-string default for a missing value, and the
                 // null-coalescing covers a key that could not be opened. The cast throws if the
                 // value is not a string; the catch below turns that into an empty path.
-                path = (string)(rkey?.GetValue(modulePath, val) ?? val);
+                path = (string)(rkey?.GetValue(valueName, val) ?? val);
                 if (String.IsNullOrEmpty(path))
                 {
                     Trace.WriteLine("ERROR: Couldn't read FeatureFlagHelper dll registry path");
