@@ -58,12 +58,14 @@ namespace UpdaterService.Tests
         [Fact]
         public void RaisesChangedOnceMissingKeyIsCreated()
         {
+            SetValue(Path, 0);
             using var watcher = Watch(Path + @"\Later");
             Assert.Null(watcher.ReadTargetValue());
 
             SetValue(Path + @"\Later", 1);
 
-            Assert.True(ChangedTo(1));
+            Assert.True(changed.WaitOne(5000));
+            Assert.Equal(1, watcher.ReadTargetValue());
         }
 
         [Fact]
@@ -74,9 +76,10 @@ namespace UpdaterService.Tests
 
             Registry.CurrentUser.DeleteSubKeyTree(Path + @"\Later");
             Thread.Sleep(500);
+            changed.Reset();
             SetValue(Path + @"\Later", 1);
 
-            Assert.True(ChangedTo(1));
+            Assert.True(changed.WaitOne(5000));
         }
 
         [Fact]
