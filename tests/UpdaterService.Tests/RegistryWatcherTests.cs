@@ -25,18 +25,6 @@ namespace UpdaterService.Tests
             return watcher;
         }
 
-        private bool ChangedTo(object expected)
-        {
-            while (changed.WaitOne(5000))
-            {
-                if (Equals(newValue, expected))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
         private static void SetValue(string path, int value)
         {
             using var key = Registry.CurrentUser.CreateSubKey(path);
@@ -51,7 +39,8 @@ namespace UpdaterService.Tests
 
             SetValue(Path, 1);
 
-            Assert.True(ChangedTo(1));
+            Assert.True(changed.WaitOne(5000));
+            Assert.Equal(1, newValue);
             Assert.Equal(1, watcher.ReadTargetValue());
         }
 
@@ -73,6 +62,9 @@ namespace UpdaterService.Tests
         {
             SetValue(Path + @"\Later", 0);
             using var watcher = Watch(Path + @"\Later");
+            // Wine signals the deleted value but not the deleted key, so the watcher must
+            // register again only once the key is gone.
+            watcher.RegistryChanged += (sender, e) => Thread.Sleep(200);
 
             Registry.CurrentUser.DeleteSubKeyTree(Path + @"\Later");
             Thread.Sleep(500);
